@@ -14,14 +14,10 @@ namespace BepInEx
     {
         public BepInPlugin(string GUID, string Name, string Version)
         {
-            this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
-        public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -47,7 +43,7 @@ namespace BepInEx.Configuration
         {
             var id = section + "." + key;
             if (!m_entries.TryGetValue(id, out var entry))
-                m_entries[id] = entry = new ConfigEntry<T> { Value = defaultValue, Description = description };
+                m_entries[id] = entry = new ConfigEntry<T> { Value = defaultValue };
             return (ConfigEntry<T>)entry;
         }
     }
@@ -55,7 +51,6 @@ namespace BepInEx.Configuration
     public class ConfigEntry<T>
     {
         public T Value { get; set; }
-        public string Description { get; set; }
     }
 }
 

@@ -49,11 +49,7 @@ namespace UnityEngine
         public Vector3 position;
     }
 
-    public class Behaviour : Component
-    {
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         static readonly List<IEnumerator> Running = new List<IEnumerator>();
 

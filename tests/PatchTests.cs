@@ -119,7 +119,7 @@ namespace Calvezo.TamePickup.Tests
             incinerator.Interact(Player.m_localPlayer, false, false);
             items.AddItem(Host.Carried(2L, "Deer"));
             seen = Host.Watch();
-            MonoBehaviour.StepCoroutines();
+            World.Frame();
             Assert.Contains(refusal, seen.ToString());
             Assert.Equal(2, items.m_inventory.Count);
             Assert.Equal((false, false), (incinerator.isInUse, incinerator.m_leverDown));
@@ -127,7 +127,7 @@ namespace Calvezo.TamePickup.Tests
             // None: the items burn.
             items.m_inventory.RemoveAt(1);
             incinerator.Interact(Player.m_localPlayer, false, false);
-            MonoBehaviour.StepCoroutines();
+            World.Frame();
             Assert.Empty(items.m_inventory);
         }
 
