@@ -32,10 +32,14 @@ namespace Calvezo.TamePickup.Tests
             typeof(ZNetScene).GetMethod("CreateObjects", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(ZNetScene.instance, new object[] { near, distant });
 
+        /// <summary>A fresh wolf trophy.</summary>
+        public static ItemDrop.ItemData Plain() =>
+            ObjectDB.instance.GetItemPrefab("TrophyWolf").GetComponent<ItemDrop>().m_itemData.Clone();
+
         /// <summary>A fresh wolf trophy that carries a record, not yet set up.</summary>
         public static ItemDrop.ItemData Carried(long token, string label)
         {
-            var item = ObjectDB.instance.GetItemPrefab("TrophyWolf").GetComponent<ItemDrop>().m_itemData.Clone();
+            var item = Plain();
             new CarriedData
             {
                 Version = 1, WorldUid = Example.World.WorldUid, Token = token, Prefab = "Wolf", Snapshot = "", Label = label,

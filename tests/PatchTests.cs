@@ -9,9 +9,6 @@ namespace Calvezo.TamePickup.Tests
     /// <summary>What the patches of CarriedItem and Parking change in the game.</summary>
     public class PatchTests
     {
-        static ItemDrop.ItemData Plain() =>
-            ObjectDB.instance.GetItemPrefab("TrophyWolf").GetComponent<ItemDrop>().m_itemData.Clone();
-
         static ItemDrop GroundItem(ItemDrop.ItemData item)
         {
             var zdo = ItemDrop.DropItem(item, Player.m_localPlayer.transform.position);
@@ -24,7 +21,7 @@ namespace Calvezo.TamePickup.Tests
         {
             World.Create();
             var inventory = new Inventory(4, 2);
-            var plain = Plain();
+            var plain = Host.Plain();
             inventory.AddItem(plain);
             var carried = Host.Carried(1L, "Wolf ★ — Rex");
             inventory.AddItem(carried);
@@ -48,7 +45,7 @@ namespace Calvezo.TamePickup.Tests
             Assert.Equal("Ground", GroundItem(Host.Carried(5L, "Ground")).m_itemData.m_shared.m_name);
             var external = ZDOMan.instance.CreateNewZDO(Vector3.zero, 0);
             ItemDrop.SaveToZDO(Host.Carried(6L, "External"), external);
-            var drop = GroundItem(Plain());
+            var drop = GroundItem(Host.Plain());
             drop.LoadFromExternalZDO(external);
             Assert.Equal("External", drop.m_itemData.m_shared.m_name);
         }
@@ -58,12 +55,12 @@ namespace Calvezo.TamePickup.Tests
         {
             World.Create();
             var carried = Host.Carried(1L, "Wolf");
-            var equipped = Plain();
+            var equipped = Host.Plain();
             equipped.m_equipped = true;
-            var quest = Plain();
+            var quest = Host.Plain();
             quest.m_shared = new ItemDrop.ItemData.SharedData { m_name = "Key", m_questItem = true };
             var inventory = new Inventory(4, 1);
-            foreach (var item in new[] { carried, equipped, quest, Plain() })
+            foreach (var item in new[] { carried, equipped, quest, Host.Plain() })
                 inventory.AddItem(item);
 
             inventory.RemoveUnequipped();
@@ -76,7 +73,7 @@ namespace Calvezo.TamePickup.Tests
         {
             World.Create();
             var carried = Host.Carried(1L, "Wolf");
-            var plain = Plain();
+            var plain = Host.Plain();
             var stand = new ItemStand { m_supportedTypes = { ItemType.Trophy } };
             var slot = new ArmorStand.ArmorStandSlot { m_supportedTypes = { ItemType.Trophy } };
             var catapult = new Catapult();
@@ -115,7 +112,7 @@ namespace Calvezo.TamePickup.Tests
 
             // One that lands after the lever was pulled: the burn stops, the lever comes back.
             items.m_inventory.Clear();
-            items.AddItem(Plain());
+            items.AddItem(Host.Plain());
             incinerator.Interact(Player.m_localPlayer, false, false);
             items.AddItem(Host.Carried(2L, "Deer"));
             seen = Host.Watch();
