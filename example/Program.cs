@@ -22,13 +22,9 @@ namespace Example
             World.Frame();
             World.Frame();
             PrintInventory(player);
-            foreach (var view in ZNetScene.instance.m_instances.Values)
-            {
-                var creature = view.GetComponent<Character>();
-                if (creature != null && view.GetZDO().GetString(ZDOVars.s_tamedName, "") == "Rex")
-                    Console.WriteLine($"{Localization.instance.Localize(creature.m_name)} (level {creature.GetLevel()}, tame: {creature.IsTamed()}) " +
-                        $"stands at {creature.transform.position}, where the player dropped it.");
-            }
+            foreach (var creature in World.Instances<Character>())
+                Console.WriteLine($"{Localization.instance.Localize(creature.m_name)} (level {creature.GetLevel()}, tame: {creature.IsTamed()}) " +
+                    $"stands at {creature.transform.position}, where the player dropped it.");
         }
 
         static void PrintInventory(Player player)

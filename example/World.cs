@@ -1,4 +1,4 @@
-using BepInEx;
+using System.Collections.Generic;
 using Calvezo.TamePickup;
 using UnityEngine;
 
@@ -80,6 +80,16 @@ namespace Example
             item.m_dropPrefab = prefab;
             ObjectDB.instance.m_items.Add(prefab);
             return prefab;
+        }
+
+        /// <summary>The component T of every object that the scene has made.</summary>
+        public static List<T> Instances<T>() where T : Component
+        {
+            var found = new List<T>();
+            foreach (var view in ZNetScene.instance.m_instances.Values)
+                if (view.GetComponent<T>() is T component)
+                    found.Add(component);
+            return found;
         }
 
         /// <summary>One frame: the keys pressed in it, the plug-in's Update, the scene and the network.</summary>

@@ -98,9 +98,7 @@ namespace Calvezo.TamePickup.Tests
             prefab.AddComponent<Incinerator>();
             ZDOMan.instance.CreateNewZDO(Player.m_localPlayer.transform.position, "incinerator".GetStableHashCode());
             ZNetScene.instance.Update();
-            Incinerator incinerator = null;
-            foreach (var view in ZNetScene.instance.m_instances.Values)
-                incinerator ??= view.GetComponent<Incinerator>();
+            var incinerator = World.Instances<Incinerator>()[0];
             var items = incinerator.m_container.GetInventory();
 
             // A carried item inside: the owner refuses at once.

@@ -23,15 +23,6 @@ namespace Calvezo.TamePickup.Tests
         static bool Drop(ItemDrop.ItemData item) =>
             Player.m_localPlayer.DropItem(Player.m_localPlayer.GetInventory(), item, 1);
 
-        static List<Character> Creatures()
-        {
-            var creatures = new List<Character>();
-            foreach (var view in ZNetScene.instance.m_instances.Values)
-                if (view.GetComponent<Character>() is Character creature)
-                    creatures.Add(creature);
-            return creatures;
-        }
-
         [Fact]
         public void DroppingTheItemReleasesTheWolfWhereThePlayerStands()
         {
@@ -44,7 +35,7 @@ namespace Calvezo.TamePickup.Tests
 
             Assert.Contains("Wolf ★ — Rex released", seen.ToString());
             Assert.Empty(Player.m_localPlayer.GetInventory().GetAllItems());
-            var wolf = Assert.Single(Creatures());
+            var wolf = Assert.Single(World.Instances<Character>());
             Assert.Equal((DropSpot, true, 2, "Rex"),
                 (wolf.transform.position, wolf.IsTamed(), wolf.GetLevel(), Host.Zdo(wolf).GetString(ZDOVars.s_tamedName, "")));
             Assert.Null(wolf.GetComponent<ItemDrop>());
@@ -81,7 +72,7 @@ namespace Calvezo.TamePickup.Tests
 
             Assert.Contains(message, seen.ToString());
             Assert.Same(item, Assert.Single(Player.m_localPlayer.GetInventory().GetAllItems()));
-            Assert.DoesNotContain(Creatures(), creature => creature.transform.position.Equals(DropSpot));
+            Assert.DoesNotContain(World.Instances<Character>(), creature => creature.transform.position.Equals(DropSpot));
         }
 
         [Fact]
