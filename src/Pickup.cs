@@ -178,7 +178,7 @@ internal static class Pickup
 
         CarriedData data = new CarriedData
         {
-            Version = 1,
+            Version = CarriedData.CurrentVersion,
             WorldUid = ZNet.instance.GetWorldUID(),
             ZdoUser = zdo.m_uid.UserID,
             ZdoId = zdo.m_uid.ID,
