@@ -191,8 +191,7 @@ internal static class Pickup
 
         Inventory inventory = player.GetInventory();
         ItemDrop.ItemData item = CarriedItem.Create(itemPrefab, data);
-        // Stamp the new token; the previous one is restored if the item isn't added.
-        long parkedToken = zdo.GetLong(Parking.TokenHash, 0L);
+        long previousToken = zdo.GetLong(Parking.TokenHash, 0L);
         // The token is stamped before AddItem, and the previous value is put back if the item
         // isn't added.
         zdo.Set(Parking.TokenHash, data.Token);
@@ -208,7 +207,7 @@ internal static class Pickup
         // silent refusal restore the token.
         if (!inventory.m_inventory.Contains(item))
         {
-            zdo.Set(Parking.TokenHash, parkedToken);
+            zdo.Set(Parking.TokenHash, previousToken);
             player.Message(MessageHud.MessageType.TopLeft, "No room in your inventory");
             return;
         }
