@@ -159,7 +159,7 @@ namespace Calvezo.TamePickup
             {
                 Apply(item);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 TamePickupPlugin.Log.LogError($"Failed to set up carried item: {ex}");
             }
@@ -277,7 +277,7 @@ namespace Calvezo.TamePickup
             static bool Prefix(ItemDrop.ItemData item, ref bool __result)
             {
                 try { if (!IsCarried(item)) return true; }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     if (!_armorStandFailureLogged)
                     {
@@ -300,7 +300,7 @@ namespace Calvezo.TamePickup
             static bool Prefix(ItemDrop.ItemData item)
             {
                 try { return !IsCarried(item); }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     if (!_knownItemFailureLogged)
                     {
@@ -332,7 +332,7 @@ namespace Calvezo.TamePickup
                 // Only the owner answers; elsewhere the game's request handling runs. The refusal
                 // goes back to the requesting peer with the custom code that
                 // IncineratorResponsePatch turns into a message.
-                if (!__instance.m_nview.IsOwner() || !CarriedItem.HoldsCarried(__instance))
+                if (!__instance.m_nview.IsOwner() || !HoldsCarried(__instance))
                     return true;
                 __instance.m_nview.InvokeRPC(uid, "RPC_IncinerateRespons", IncineratorRefusedCarried);
                 return false;
@@ -359,7 +359,7 @@ namespace Calvezo.TamePickup
                     return true;
                 var incinerator = machine.Field<Incinerator>("<>4__this").Value;
                 if (incinerator == null || !incinerator.m_nview.IsValid() ||
-                    !CarriedItem.HoldsCarried(incinerator))
+                    !HoldsCarried(incinerator))
                     return true;
                 // Returns the lever and clears isInUse so the incinerator works again after the
                 // refusal.

@@ -173,12 +173,12 @@ namespace Calvezo.TamePickup
                     {
                         if (!zdo.Created ||
                             !zdo.IsOwner() ||
-                            !Parking.IsParked(zdo) ||
+                            !IsParked(zdo) ||
                             scene.FindInstance(zdo) == null)
                             continue;
 
                         // ParkedBy is reset to 0 along with the flag.
-                        zdo.Set(Parking.ParkedHash, false);
+                        zdo.Set(ParkedHash, false);
                         zdo.Set(ParkedByKey, 0L);
                         var prefab = scene.GetPrefab(zdo.GetPrefab());
                         TamePickupPlugin.Log.LogInfo(
@@ -230,7 +230,7 @@ namespace Calvezo.TamePickup
                     {
                         if (__instance.IsPrefabZDOValid(zdo) &&
                             __instance.FindInstance(zdo) == null &&
-                            !Parking.IsParked(zdo))
+                            !IsParked(zdo))
                         {
                             __result = false;
                             break;
