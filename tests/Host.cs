@@ -42,7 +42,7 @@ namespace Calvezo.TamePickup.Tests
             var item = Plain();
             new CarriedData
             {
-                Version = 1, WorldUid = Example.World.WorldUid, Token = token, Prefab = "Wolf", Snapshot = "", Label = label,
+                Version = CarriedData.CurrentVersion, WorldUid = Example.World.WorldUid, Token = token, Prefab = "Wolf", Snapshot = "", Label = label,
             }.WriteTo(item.m_customData);
             return item;
         }
